@@ -1,0 +1,14 @@
+using BelreRex.UI.PlatformHandlers;
+using Microsoft.AspNetCore.Components.WebView.Maui;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BelreRex.App;
+
+public partial class MainPage : ContentPage
+{
+    public MainPage()
+    {
+        // Builds the XAML tree and sets BlazorView, so it must run first.
+        InitializeComponent();
+    }
+}
