@@ -1,4 +1,4 @@
-using BelreRex.UI.PlatformHandlers;
+using BelreRex.UI;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -10,5 +10,8 @@ public partial class MainPage : ContentPage
     {
         // Builds the XAML tree and sets BlazorView, so it must run first.
         InitializeComponent();
+
+        BlazorView.HostPage = "wwwroot/index.html";
+        BlazorView.RootComponents.Add(new RootComponent { Selector = "#app", ComponentType = typeof(Routes) });
     }
 }

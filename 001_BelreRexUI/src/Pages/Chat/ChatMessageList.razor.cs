@@ -1,4 +1,3 @@
-using BelreRex.Abstractions.Models.Chat;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.AI;

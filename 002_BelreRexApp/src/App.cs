@@ -1,0 +1,7 @@
+namespace BelreRex.App;
+
+public class App : Application
+{
+    protected override Window CreateWindow(IActivationState? activationState) =>
+        new(new MainPage()) { Title = "BelreRex" };
+}

@@ -1,0 +1,1 @@
+Ollama.Stub.OllamaStub.Build(args).Run();
