@@ -240,13 +240,13 @@ public class JobTests : ChatTestContext
     {
         var chat = await RenderChatAsync();
         Assert.True(File.Exists(Path.Combine(Models, "default.json")));
-        WriteDefinition(Models, "coder", "qwen3:0.6b");
+        WriteDefinition(Models, "writer", "qwen3:0.6b");
 
-        chat.Find(".assistant-select").Change("coder");
+        chat.Find(".assistant-select").Change("writer");
         chat.WaitForAssertion(() =>
         {
-            Assert.Equal("About coder", chat.Find(".description-text-1").TextContent);
-            Assert.Equal(["CODER", "General Assistant"], chat.FindAll(".assistant-select option").Select(o => o.TextContent));
+            Assert.Equal("About writer", chat.Find(".description-text-1").TextContent);
+            Assert.Equal(["General Assistant", "WRITER"], chat.FindAll(".assistant-select option").Select(o => o.TextContent));
         });
     }
 

@@ -20,7 +20,7 @@ public static class ChatMessageExtensions
         foreach (var message in messages)
         {
             message.Contents = message.Contents.Where(c => c is not TextReasoningContent).ToList();
-            foreach (var text in message.Contents.OfType<TextContent>())
+            foreach (var text in message.Contents.OfType<TextContent>().Where(t => t.Text.Contains("<think>")))
                 text.Text = text.Text.RemoveThinkTags();
             message.Contents = message.Contents.Where(c => c is not TextContent { Text: "" }).ToList();
         }
