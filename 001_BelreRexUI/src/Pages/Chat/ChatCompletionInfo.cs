@@ -8,7 +8,7 @@ namespace BelreRex.UI.Pages.Chat;
 public class ChatCompletionInfo : ComponentBase
 {
     private static readonly (string Key, string Label)[] Durations =
-        [("total_duration", "Model"), ("tool_duration", "Tools"), ("total_duration_all", "Total")];
+        [("total_duration", "Ollama"), ("tool_duration", "Tools"), ("total_duration_all", "Total")];
 
     [Parameter] public ChatResponse? ChatResponse { get; set; }
 
