@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using BelreRex.Services.Extensions;
 using Markdig;
 using Microsoft.AspNetCore.Components;
@@ -14,7 +13,6 @@ namespace BelreRex.UI.Pages.Chat;
 public class ChatMessageItem : ComponentBase
 {
     private static readonly MarkdownPipeline Pipeline = new MarkdownPipelineBuilder().UseAdvancedExtensions().Build();
-    private static readonly Regex ThinkBlock = new(@"<think>(.*?)(?:</think>|$)", RegexOptions.Singleline);
 
     [Parameter] public ChatMessage Message { get; set; }
 
@@ -32,7 +30,7 @@ public class ChatMessageItem : ComponentBase
         else if (Message.Role == ChatRole.Assistant)
         {
             var thoughts = string.Join("\n", Message.Contents.OfType<TextReasoningContent>().Select(r => r.Text)
-                .Concat(ThinkBlock.Matches(Message.Text).Select(m => m.Groups[1].Value))).Trim();
+                .Concat(ChatMessageExtensions.ThinkBlock.Matches(Message.Text).Select(m => m.Groups[1].Value))).Trim();
 
             builder.OpenElement(3, "div");
             builder.AddAttribute(4, "class", "assistant-message" + (InProgress ? " in-progress" : ""));

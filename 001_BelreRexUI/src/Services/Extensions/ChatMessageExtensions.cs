@@ -5,8 +5,8 @@ namespace BelreRex.Services.Extensions;
 
 public static class ChatMessageExtensions
 {
-    /// <summary>A &lt;think&gt; block, or an unclosed last one up to the end.</summary>
-    private static readonly Regex ThinkBlock = new(@"<think>.*?(</think>|$)", RegexOptions.Singleline);
+    /// <summary>A &lt;think&gt; block, or an unclosed last one up to the end; group 1 holds its content.</summary>
+    internal static readonly Regex ThinkBlock = new(@"<think>(.*?)(?:</think>|$)", RegexOptions.Singleline);
 
     /// <summary>Drops the think blocks and trims the rest.</summary>
     public static string RemoveThinkTags(this string text) => ThinkBlock.Replace(text ?? "", "").Trim();
