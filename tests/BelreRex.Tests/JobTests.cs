@@ -12,6 +12,7 @@ using BelreRex.UI.Services.Implementation.Models.Chat;
 using BelreRex.UI.Services.Options;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 
 namespace BelreRex.Tests;
 
@@ -54,6 +55,8 @@ public class JobTests : ChatTestContext
 
         new ServiceCollection().AddBelreRexConfig(Root, Path.Combine(Root, "custom", "settings.json"));
         Assert.True(Directory.Exists(Path.Combine(Root, "custom")));
+        var bare = new ServiceCollection().AddBelreRexConfig(Root, "settings.json").BuildServiceProvider();
+        Assert.Equal("settings.json", bare.GetRequiredService<ConfigStorageOptions>().ConfigFilePath);
     }
 
     [Fact]
@@ -82,11 +85,16 @@ public class JobTests : ChatTestContext
         Assert.Matches(@"Tokens: \d+ in, \d+ out, \d+ total", info);
         Assert.Contains("Total: ", info);
 
+        // A request that fails while Ollama still counts as healthy shows its error and ends the loading.
         await Ollama.StopAsync();
-        await Health.CheckOllamaAsync(Url);
         Send(chat, "Anyone there?");
         WaitForToast("error", "Chat: ");
-        Assert.Single(chat.FindAll(".user-message"));
+        chat.WaitForAssertion(() => Assert.Empty(chat.FindAll(".loading-spinner")));
+
+        await Health.CheckOllamaAsync(Url);
+        Send(chat, "Still there?");
+        chat.WaitForAssertion(() => Assert.Equal(2, Toasts("error").Count(t => t.StartsWith("Chat: "))));
+        Assert.Equal(2, chat.FindAll(".user-message").Count);
     }
 
     [Fact]
@@ -170,6 +178,11 @@ public class JobTests : ChatTestContext
 
         await chat.Find("#import-new-ollama-btn").ClickAsync(new());
         Assert.NotEmpty(chat.FindAll("#ollama-import-modal.show"));
+
+        // The reference that the page script holds is released with the dropdown.
+        var reference = (DotNetObjectReference<ModelDropdown>)JSInterop.Invocations["GLOBAL.SetDotnetReference"].Single().Arguments[1];
+        await DisposeComponentsAsync();
+        Assert.Throws<ObjectDisposedException>(() => reference.Value);
     }
 
     [Fact]
@@ -212,7 +225,13 @@ public class JobTests : ChatTestContext
         Assert.Equal(0.3f, (float)saved["modelOptions"][0]["options"]["temperature"]);
 
         Send(chat, "After");
-        chat.WaitForAssertion(() => Assert.Equal("You are terse.", Saved()[0].Messages[0].Text));
+        chat.WaitForAssertion(() =>
+        {
+            var saved = Saved();
+            Assert.Equal("You are terse.", saved[0].Messages[0].Text);
+            // The chat before the change is kept as it was saved.
+            Assert.Equal(["After", "Before"], saved.Select(c => c.Messages[1].Text));
+        });
     }
 
     [Fact]

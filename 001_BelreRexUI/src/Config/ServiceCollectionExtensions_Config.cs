@@ -33,8 +33,8 @@ public static class ServiceCollectionExtensions_Config
         // for the file, but the root is still stored in the options.
         string configFile = configFilePath ?? Path.Combine(defaultDataRoot, "App_Data", "appsettings.BelreRex.json");
         // The directory exists before any store is resolved; an existing directory is left alone.
-        // A bare file name has an empty directory part, and CreateDirectory throws on it.
-        Directory.CreateDirectory(Path.GetDirectoryName(configFile)!);
+        // The full path gives a bare file name the current directory as its directory part.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(configFile))!);
 
         // Registered as a ready-made instance, so every consumer gets the same resolved paths.
         services.AddSingleton<ConfigStorageOptions>(

@@ -53,6 +53,8 @@ public class Chat : ComponentBase, IDisposable
     private AppHealthSnapshot _health;
 
     private EventHandler<AppHealthSnapshot>? _healthHandler;
+    private Action<bool, string?>? _loaderHandler;
+    private Action<string>? _statusHandler;
     private CancellationTokenSource? currentResponseCancellation;
     private ChatMessage? currentResponseMessage;
     private ChatResponse? chatResponse;
@@ -187,7 +189,7 @@ public class Chat : ComponentBase, IDisposable
     {
         // The event may be raised outside the renderer's context, so the re-render goes through
         // InvokeAsync.
-        ClientState.OnLoaderMessage += (v, m) => { InvokeAsync(StateHasChanged); };
+        ClientState.OnLoaderMessage += _loaderHandler = (v, m) => { InvokeAsync(StateHasChanged); };
         
     }
 
@@ -271,9 +273,25 @@ public class Chat : ComponentBase, IDisposable
 
     var hydratedMessages = FilterChatMessages(messages);
 
-    // 3) Request the response
-    var response = await ChatClient.GetResponseAsync(hydratedMessages, chatOptions,
-        currentResponseCancellation.Token);
+    // 3) Request the response. A request cancelled through its own source was ended by a newer
+    // action or the page's end; a failed one is shown, and the user message stays in the history.
+    var cancellation = currentResponseCancellation;
+    ChatResponse response;
+    try
+    {
+        response = await ChatClient.GetResponseAsync(hydratedMessages, chatOptions,
+            currentResponseCancellation.Token);
+    }
+    catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+    {
+        return;
+    }
+    catch (Exception ex)
+    {
+        isLoading = false;
+        await JSRuntime.InvokeVoidAsync("GLOBAL.toastrInterop.error", ex.Message, "Chat");
+        return;
+    }
 
     var cleanMessages = new List<ChatMessage>();
     ChatMessage? assistantSegment = null;
@@ -480,10 +498,14 @@ public class Chat : ComponentBase, IDisposable
     {
         databaseDict = DbRegistry.All.ToDictionary(x => x.Key, x => x.Value);
 
+        // A session that holds a conversation is stored as it is: the history restarts in a new
+        // session and a new list, so neither the next save nor the reset overwrites it.
+        if (chatSession.Messages?.Count > 0)
+            chatSession = new ChatSession();
         if (messages.Count > 0)
-            messages.Clear();
+            messages = new List<ChatMessage>();
 
-        // After the clear above, this condition is always true.
+        // After the reset above, this condition is always true.
         if (messages.Count == 0)
         {
             messages.Add(new(ChatRole.System, State.Config.SystemPrompt));
@@ -502,7 +524,7 @@ public class Chat : ComponentBase, IDisposable
         {
             // Subscribed only on the first render, so toasts are not registered again on later
             // renders.
-            State.OnStatusMessage += async msg => { await JSRuntime.InvokeVoidAsync("GLOBAL.toastrInterop.info", msg, "Info"); };
+            State.OnStatusMessage += _statusHandler = async msg => { await JSRuntime.InvokeVoidAsync("GLOBAL.toastrInterop.info", msg, "Info"); };
             // Created once and reused, because JS keeps this reference.
             _ref ??= DotNetObjectReference.Create(this);
             
@@ -644,12 +666,17 @@ public class Chat : ComponentBase, IDisposable
     }
     
     /// <summary>
-    /// The handler is removed, so the health service no longer calls into this disposed component.
+    /// The handlers are removed, so the health service and the shared state no longer call into
+    /// this disposed component; the page's downloads stop and its reference is released.
     /// </summary>
     public void Dispose()
     {
         currentResponseCancellation?.Cancel();
         if (_healthHandler is not null)
             Health.Changed -= _healthHandler;
+        ClientState.OnLoaderMessage -= _loaderHandler;
+        State.OnStatusMessage -= _statusHandler;
+        cts.Cancel();
+        _ref?.Dispose();
     }
 }

@@ -10,7 +10,7 @@ namespace BelreRex.UI.Pages.Chat;
 /// The chat's header: the model dropdown, the assistant definitions, a new-chat button and the
 /// options sidebar's toggle.
 /// </summary>
-public class ChatHeader : ComponentBase
+public class ChatHeader : ComponentBase, IDisposable
 {
     [Inject] private ChatClientState ClientState { get; set; } = null!;
 
@@ -25,7 +25,9 @@ public class ChatHeader : ComponentBase
 
     // The definitions and the assistant model change when a definition loads, which no parameter
     // of this header tells.
-    protected override void OnInitialized() => ClientState.OnLoaderMessage += (_, _) => InvokeAsync(StateHasChanged);
+    protected override void OnInitialized() => ClientState.OnLoaderMessage += OnLoaderMessage;
+
+    private void OnLoaderMessage(bool loading, string? message) => InvokeAsync(StateHasChanged);
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -75,4 +77,6 @@ public class ChatHeader : ComponentBase
 
     /// <summary>Re-queries the installed models of the dropdown.</summary>
     public Task RefreshModelsAsync() => dropdown.RefreshAsync();
+
+    public void Dispose() => ClientState.OnLoaderMessage -= OnLoaderMessage;
 }

@@ -146,7 +146,7 @@ namespace BelreRex.UI.Pages.Chat {
             await InvokeAsync(StateHasChanged);
             try {
                 try {
-                    var dotNetRef = DotNetObjectReference.Create(this);
+                    dotNetRef = DotNetObjectReference.Create(this);
                     await JSRuntime.InvokeVoidAsync("GLOBAL.SetDotnetReference", dropdownId, dotNetRef);
                     // Set only after registration succeeds. Until then ToggleDropdown ignores
                     // clicks.
@@ -204,6 +204,7 @@ namespace BelreRex.UI.Pages.Chat {
         }
 
         private readonly CancellationTokenSource cts = new();
+        private DotNetObjectReference<ModelDropdown>? dotNetRef;
         private bool isJsReferenceReady;
         private bool dropdownOpen;
 
@@ -288,9 +289,10 @@ namespace BelreRex.UI.Pages.Chat {
 
         public void Dispose() {
             // Not awaited, so Dispose does not wait for the script. Cancelling cts stops any list
-            // request still running.
+            // request still running, and disposing the reference releases this component.
             JSRuntime.InvokeVoidAsync("GLOBAL.RemoveDotnetReference", dropdownId);
             cts.Cancel();
+            dotNetRef?.Dispose();
         }
     }
 }
