@@ -90,11 +90,12 @@ public abstract class ChatTestContext : BunitContext, IAsyncLifetime
         return chat;
     }
 
-    protected static void Send(IRenderedComponent<Chat> chat, string text)
+    /// <summary>Types and submits on the renderer's thread, so no render between them replaces the handlers.</summary>
+    protected static void Send(IRenderedComponent<Chat> chat, string text) => chat.InvokeAsync(() =>
     {
         chat.Find(".chat-input textarea").Input(text);
         chat.Find(".chat-input").Submit();
-    }
+    }).Wait();
 
     /// <summary>Waits for the replies and then for the suggestions, the last of what a reply starts.</summary>
     protected static void WaitForReplies(IRenderedComponent<Chat> chat, int count) => chat.WaitForAssertion(() =>
