@@ -119,7 +119,7 @@ public class Chat : ComponentBase, IDisposable
         builder.AddComponentParameter(24, "OnNewChat",
             EventCallback.Factory.Create(this, new Func<Task>(ResetConversationAsync)));
         builder.AddComponentParameter(25, "OnStateSelected",
-            EventCallback.Factory.Create(this, new Func<Task>(SwitchModel2)));
+            EventCallback.Factory.Create(this, new Func<Task>(OnStateSelected)));
         builder.AddComponentParameter(26, "OnToggleSidebar",
             EventCallback.Factory.Create(this, new Action(ToggleSidebar)));
         builder.AddComponentParameter(27, "IsSidebarVisible", showSidebar);
@@ -514,7 +514,7 @@ public class Chat : ComponentBase, IDisposable
         Console.WriteLine(chatOptions.Tools);
     }
 
-    async Task SwitchModel2()
+    async Task OnStateSelected()
     {
     }
 
