@@ -87,9 +87,9 @@ public class Chat : ComponentBase, IDisposable
         builder.OpenComponent<Sidebar>(4);
         builder.AddComponentParameter(5, "CurrentSession", chatSession);
         builder.AddComponentParameter(6, "CurrentSessionChanged",
-            EventCallback.Factory.Create<ChatSession>(this, new Func<ChatSession, Task>(OnSessionChanged)));
+            EventCallback.Factory.Create<ChatSession>(this, OnSessionChanged));
         builder.AddComponentParameter(7, "OpenSettingsModalRequested",
-            EventCallback.Factory.Create(this, new Action(OpenSettingsModal)));
+            EventCallback.Factory.Create(this, OpenSettingsModal));
         builder.CloseComponent();
         builder.AddMarkupContent(8, "\n\n");
 
@@ -113,15 +113,15 @@ public class Chat : ComponentBase, IDisposable
 
         builder.OpenComponent<ChatHeader>(21);
         builder.AddComponentParameter(22, "OpenModalRequested",
-            EventCallback.Factory.Create(this, new Action(OpenImportModal)));
+            EventCallback.Factory.Create(this, OpenImportModal));
         builder.AddComponentParameter(23, "OnStateChange",
-            EventCallback.Factory.Create(this, new Func<Task>(SwitchModel)));
+            EventCallback.Factory.Create(this, SwitchModel));
         builder.AddComponentParameter(24, "OnNewChat",
-            EventCallback.Factory.Create(this, new Func<Task>(ResetConversationAsync)));
+            EventCallback.Factory.Create(this, ResetConversationAsync));
         builder.AddComponentParameter(25, "OnStateSelected",
-            EventCallback.Factory.Create(this, new Func<Task>(OnStateSelected)));
+            EventCallback.Factory.Create(this, OnStateSelected));
         builder.AddComponentParameter(26, "OnToggleSidebar",
-            EventCallback.Factory.Create(this, new Action(ToggleSidebar)));
+            EventCallback.Factory.Create(this, ToggleSidebar));
         builder.AddComponentParameter(27, "IsSidebarVisible", showSidebar);
         builder.AddComponentReferenceCapture(28, value => header = (ChatHeader)value);
         builder.CloseComponent();
@@ -129,7 +129,7 @@ public class Chat : ComponentBase, IDisposable
         if (!isIngesting)
         {
             builder.OpenComponent<ChatMessageList>(29);
-            builder.AddComponentParameter(30, "Messages", (IEnumerable<ChatMessage>)messages);
+            builder.AddComponentParameter(30, "Messages", messages);
             builder.AddComponentParameter(31, "ChatResponse", chatResponse);
             builder.AddComponentParameter(32, "InProgressMessage", currentResponseMessage);
             builder.AddComponentParameter(33, "IsLoading", isLoading);
@@ -158,14 +158,14 @@ public class Chat : ComponentBase, IDisposable
 
         builder.OpenComponent<ChatSuggestions>(46);
         builder.AddComponentParameter(47, "OnSelected",
-            EventCallback.Factory.Create<ChatMessage>(this, new Func<ChatMessage, Task>(AddUserMessageAsync)));
+            EventCallback.Factory.Create<ChatMessage>(this, AddUserMessageAsync));
         builder.AddComponentReferenceCapture(48, value => chatSuggestions = (ChatSuggestions)value);
         builder.CloseComponent();
         builder.AddMarkupContent(49, "\n            ");
 
         builder.OpenComponent<ChatInput>(50);
         builder.AddComponentParameter(51, "OnSend",
-            EventCallback.Factory.Create<ChatMessage>(this, new Func<ChatMessage, Task>(AddUserMessageAsync)));
+            EventCallback.Factory.Create<ChatMessage>(this, AddUserMessageAsync));
         builder.AddComponentReferenceCapture(52, value => chatInput = (ChatInput)value);
         builder.CloseComponent();
 
@@ -176,7 +176,7 @@ public class Chat : ComponentBase, IDisposable
         {
             builder.OpenComponent<ChatOptionsSidebar>(53);
             builder.AddComponentParameter(54, "OnStateChange",
-                EventCallback.Factory.Create(this, new Func<Task>(SwitchModel)));
+                EventCallback.Factory.Create(this, SwitchModel));
             builder.AddComponentParameter(55, "AssistantConfig", ClientState.Config);
             builder.AddComponentParameter(56, "class", "order-last");
             builder.CloseComponent();
@@ -403,15 +403,12 @@ public class Chat : ComponentBase, IDisposable
 
     private List<ChatMessage> FilterChatMessages(List<ChatMessage> messagesToFilter)
     {
-        // This is the same list instance as the argument, not a copy, so anything done to it also
-        // affects the caller's list.
-        List<ChatMessage> filteredMessages = messagesToFilter;
-        ChatOptions chatOptions = new ChatOptions();
-
+        // The argument itself is filtered and returned, not a copy, so the caller's list changes
+        // too.
         if (!State.Config.PersistThoughtHistory)
-            filteredMessages.RemoveThinkMessages();
+            messagesToFilter.RemoveThinkMessages();
 
-        return filteredMessages;
+        return messagesToFilter;
     }
 
     private async Task SetChatMessageTitle()

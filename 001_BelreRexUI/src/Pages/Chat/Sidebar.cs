@@ -34,7 +34,7 @@ namespace BelreRex.UI.Pages.Chat
             builder.AddAttribute(10, "class", "sidebar-footer");
             builder.OpenElement(11, "button");
             builder.AddAttribute(12, "class", "btn btn-sidebar-footer");
-            builder.AddAttribute(13, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(() => OpenSettingsModalRequested.InvokeAsync())));
+            builder.AddAttribute(13, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenSettingsModalRequested.InvokeAsync()));
             builder.AddMarkupContent(14, "<i class=\"fi fi-br-settings\" title=\"Folder containing your model JSON definitions.\"></i>\n\t\t\t   Advanced Settings\n\t\t");
             builder.CloseElement();
             builder.CloseElement();
