@@ -16,7 +16,7 @@ using Microsoft.JSInterop;
 
 namespace BelreRex.Tests;
 
-/// <summary>One test a job, numbered as in the project's guide.</summary>
+/// <summary>One test for each job that the app does.</summary>
 public class JobTests : ChatTestContext
 {
     private IChatRepository Chats => Services.GetRequiredService<IChatRepository>();
@@ -25,7 +25,7 @@ public class JobTests : ChatTestContext
     private List<ChatSession> Saved() => Task.Run(Chats.ListAsync).Result;
 
     [Fact]
-    public void J01_Start_TheAppHostsTheRouterThatShowsTheChatPage()
+    public void Start_TheAppHostsTheRouterThatShowsTheChatPage()
     {
         // LocalApplicationData follows XDG_DATA_HOME here; the app's settings there name the stand-in.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
@@ -43,7 +43,7 @@ public class JobTests : ChatTestContext
     }
 
     [Fact]
-    public async Task J02_Config_ResolvesThePathsAndSavesTheSettings()
+    public async Task Config_ResolvesThePathsAndSavesTheSettings()
     {
         var options = Services.GetRequiredService<ConfigStorageOptions>();
         Assert.Equal((Root, Path.Combine(Root, "App_Data", "appsettings.BelreRex.json")), (options.DefaultDataRoot, options.ConfigFilePath));
@@ -60,7 +60,7 @@ public class JobTests : ChatTestContext
     }
 
     [Fact]
-    public async Task J03_Health_ToastsTheConnectionAtStartAndALaterChange()
+    public async Task Health_ToastsTheConnectionAtStartAndALaterChange()
     {
         var chat = await RenderChatAsync();
         WaitForToast("success", $"Ollama: Connected to Ollama ({Url})");
@@ -71,7 +71,7 @@ public class JobTests : ChatTestContext
     }
 
     [Fact]
-    public async Task J04_Send_ShowsTheReplyWithItsInfo_AndNothingWhenEmptyOrUnhealthy()
+    public async Task Send_ShowsTheReplyWithItsInfo_AndNothingWhenEmptyOrUnhealthy()
     {
         var chat = await RenderChatAsync();
         Send(chat, "  ");
@@ -98,7 +98,7 @@ public class JobTests : ChatTestContext
     }
 
     [Fact]
-    public async Task J05_Title_TheMiniTaskModelNamesTheSavedChatWithoutThinkTags()
+    public async Task Title_TheMiniTaskModelNamesTheSavedChatWithoutThinkTags()
     {
         var chat = await RenderChatAsync();
         Send(chat, "Name this chat");
@@ -111,7 +111,7 @@ public class JobTests : ChatTestContext
     }
 
     [Fact]
-    public async Task J06_Suggestions_UpToThreeShowAfterAReply_AndClickingOneSendsIt()
+    public async Task Suggestions_UpToThreeShowAfterAReply_AndClickingOneSendsIt()
     {
         var chat = await RenderChatAsync();
         Send(chat, "First question");
@@ -124,7 +124,7 @@ public class JobTests : ChatTestContext
     }
 
     [Fact]
-    public async Task J07_NewChat_RestartsWithTheSystemPromptOnly()
+    public async Task NewChat_RestartsWithTheSystemPromptOnly()
     {
         var chat = await RenderChatAsync();
         Send(chat, "Before");
@@ -137,7 +137,7 @@ public class JobTests : ChatTestContext
     }
 
     [Fact]
-    public async Task J08_History_ListsTheSavedChatsNewestFirst_AndChoosingOneShowsIt()
+    public async Task History_ListsTheSavedChatsNewestFirst_AndChoosingOneShowsIt()
     {
         var chat = await RenderChatAsync();
         foreach (var text in new[] { "Older chat", "Newer chat" })
@@ -154,7 +154,7 @@ public class JobTests : ChatTestContext
     }
 
     [Fact]
-    public async Task J09_ModelDropdown_ListsInstalledModels_MarksRunning_SelectsAndCloses()
+    public async Task ModelDropdown_ListsInstalledModels_MarksRunning_SelectsAndCloses()
     {
         var chat = await RenderChatAsync();
         chat.WaitForAssertion(() => Assert.Equal(["llama3.2:latest 2.02 GB", "qwen3:0.6b 522.65 MB"], chat.FindAll(".model-dropdown-item")
@@ -186,7 +186,7 @@ public class JobTests : ChatTestContext
     }
 
     [Fact]
-    public async Task J10_Download_TheModalListsTheLibrary_AndAVersionLinkPullsIt()
+    public async Task Download_TheModalListsTheLibrary_AndAVersionLinkPullsIt()
     {
         var chat = await RenderChatAsync();
         var modal = chat.FindComponent<OllamaImportModal>();
@@ -206,7 +206,7 @@ public class JobTests : ChatTestContext
     }
 
     [Fact]
-    public async Task J11_OptionsSidebar_ApplySavesTheDefinitionAndRestartsTheChatWithIt()
+    public async Task OptionsSidebar_ApplySavesTheDefinitionAndRestartsTheChatWithIt()
     {
         var chat = await RenderChatAsync();
         Send(chat, "Before");
@@ -235,7 +235,7 @@ public class JobTests : ChatTestContext
     }
 
     [Fact]
-    public async Task J12_AdvancedSettings_SaveStoresThemAndReloadsTheAssistant()
+    public async Task AdvancedSettings_SaveStoresThemAndReloadsTheAssistant()
     {
         var chat = await RenderChatAsync();
         var folder = Path.Combine(Root, "Other");
@@ -255,7 +255,7 @@ public class JobTests : ChatTestContext
     }
 
     [Fact]
-    public async Task J13_Definitions_EachFileIsListed_AndChoosingOneSwitches()
+    public async Task Definitions_EachFileIsListed_AndChoosingOneSwitches()
     {
         var chat = await RenderChatAsync();
         Assert.True(File.Exists(Path.Combine(Models, "default.json")));
@@ -270,7 +270,7 @@ public class JobTests : ChatTestContext
     }
 
     [Fact]
-    public void J14_Loading_TheIngestingSpinnerShowsUntilTheDefinitionHasLoaded()
+    public void Loading_TheIngestingSpinnerShowsUntilTheDefinitionHasLoaded()
     {
         // A server that takes the connection and never answers keeps the health check, and so the load, waiting.
         var silent = new TcpListener(IPAddress.Loopback, 0);
@@ -287,7 +287,7 @@ public class JobTests : ChatTestContext
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task J15_ThoughtHistory_IsRemovedFromTheHistorySentUnlessPersisted(bool persist)
+    public async Task ThoughtHistory_IsRemovedFromTheHistorySentUnlessPersisted(bool persist)
     {
         WriteDefinition(Models, "thinker", "qwen3:0.6b", persist);
         var chat = await RenderChatAsync();

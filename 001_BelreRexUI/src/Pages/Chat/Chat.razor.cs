@@ -273,7 +273,7 @@ public class Chat : ComponentBase, IDisposable
 
     var hydratedMessages = FilterChatMessages(messages);
 
-    // 3) Request the response. A request cancelled through its own source was ended by a newer
+    // Request the response. A request cancelled through its own source was ended by a newer
     // action or the page's end; a failed one is shown, and the user message stays in the history.
     var cancellation = currentResponseCancellation;
     ChatResponse response;
@@ -384,7 +384,7 @@ public class Chat : ComponentBase, IDisposable
 
     isLoading = false;
 
-// 6) Publish the merged response so UI shows tools + final text properly
+// Publish the merged response so UI shows tools + final text properly
     chatSession.Messages = messages;
     chatResponse = response;
 
